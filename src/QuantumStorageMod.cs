@@ -23,6 +23,8 @@ using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.UI.Shop;
 using Object = UnityEngine.Object;
 
+[assembly: MelonInfo(typeof(QuantumStorage.QuantumStorageMod), "Quantum Storage", "1.0.0", "Quantum Storage developers")]
+
 namespace QuantumStorage;
 
 public sealed class QuantumStorageMod : MelonMod
@@ -98,7 +100,7 @@ public sealed class QuantumStorageMod : MelonMod
         _panel = new PurchasePanel(this);
 
         Log($"Quantum Storage v{Info.Version} loaded.");
-        Log($"Status panel: {_settings.BuyCode}   open bag: {_settings.OpenKey}   price: ${Mathf.RoundToInt(_settings.SafePrice)}");
+        Log($"Status panel: {_settings.BuyCode}   open bag: {_settings.OpenCode}   price: ${Mathf.RoundToInt(_settings.SafePrice)}");
         Log($"State: {_store.RootPath}");
     }
 

@@ -12,7 +12,7 @@ using System.Text;
 
 namespace MelonLoader
 {
-    /// <summary>Names the mod's class, name, version and author for the loader.</summary>
+    /// <summary>Names the mod's class, name and version for the loader; the author is not kept.</summary>
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
@@ -21,13 +21,11 @@ namespace MelonLoader
             SystemType = type;
             Name = name;
             Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
     }
 
     /// <summary>Writes a line prefixed with the mod's name.</summary>

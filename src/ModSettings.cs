@@ -38,12 +38,12 @@ internal sealed class ModSettings
         ModSettings settings = new ModSettings();
         MelonPreferences_Category category = MelonPreferences.CreateCategory("QuantumStorage", "Quantum Storage");
         settings._category = category;
-        settings.Enabled = category.CreateEntry<bool>("Enabled", true, "Enable Quantum Storage", "Turns the backpack, the status panel and the B key off without uninstalling.", false, false, (MelonLoader.Preferences.ValueValidator)null, (string)null);
-        settings.Price = category.CreateEntry<float>("Price", 7500f, "Backpack price", "Cash price of the one-per-player purple backpack. Clamped to 0 or more.", false, false, (MelonLoader.Preferences.ValueValidator)null, (string)null);
-        settings.OpenKey = category.CreateEntry<string>("OpenKey", "B", "Open key", "Unity KeyCode that opens your bound Quantum Backpack from anywhere (default B).", false, false, (MelonLoader.Preferences.ValueValidator)null, (string)null);
-        settings.BuyKey = category.CreateEntry<string>("BuyKey", "F8", "Status panel key", "Unity KeyCode that opens the Quantum Storage status and recovery panel (default F8).", false, false, (MelonLoader.Preferences.ValueValidator)null, (string)null);
-        settings.Notifications = category.CreateEntry<bool>("Notifications", true, "Notifications", "Show a notification when the bag is bought, bound or cannot be opened.", false, false, (MelonLoader.Preferences.ValueValidator)null, (string)null);
-        settings.DebugLogging = category.CreateEntry<bool>("DebugLogging", false, "Debug logging", "Log bag scans and binding decisions.", false, false, (MelonLoader.Preferences.ValueValidator)null, (string)null);
+        settings.Enabled = category.CreateEntry<bool>("Enabled", true, "Enable Quantum Storage", "Turns the backpack, the status panel and the B key off without uninstalling.", false, false, null, null);
+        settings.Price = category.CreateEntry<float>("Price", 7500f, "Backpack price", "Cash price of the one-per-player purple backpack. Clamped to 0 or more.", false, false, null, null);
+        settings.OpenKey = category.CreateEntry<string>("OpenKey", "B", "Open key", "Unity KeyCode that opens your bound Quantum Backpack from anywhere (default B).", false, false, null, null);
+        settings.BuyKey = category.CreateEntry<string>("BuyKey", "F8", "Status panel key", "Unity KeyCode that opens the Quantum Storage status and recovery panel (default F8).", false, false, null, null);
+        settings.Notifications = category.CreateEntry<bool>("Notifications", true, "Notifications", "Show a notification when the bag is bought, bound or cannot be opened.", false, false, null, null);
+        settings.DebugLogging = category.CreateEntry<bool>("DebugLogging", false, "Debug logging", "Log bag scans and binding decisions.", false, false, null, null);
         return settings;
     }
 
@@ -55,7 +55,7 @@ internal sealed class ModSettings
     {
         get
         {
-            if ((object)Price == null)
+            if (Price == null)
             {
                 return 7500f;
             }
@@ -78,7 +78,7 @@ internal sealed class ModSettings
     /// </summary>
     private static KeyCode ParseKey(MelonPreferences_Entry<string> entry, KeyCode fallback)
     {
-        if ((object)entry == null || string.IsNullOrEmpty(entry.Value))
+        if (entry == null || string.IsNullOrEmpty(entry.Value))
         {
             return fallback;
         }

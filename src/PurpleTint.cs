@@ -4,7 +4,6 @@
  * overrides through one shared MaterialPropertyBlock, so the shared materials are left unchanged
  * and other objects that use them keep their look.
  */
-using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
@@ -30,7 +29,7 @@ internal static class PurpleTint
 
     internal static void Apply(PlaceableStorageEntity bag)
     {
-        if (!((Object)bag == (Object)null))
+        if (bag != null)
         {
             ApplyRenderers(bag.GetComponentsInChildren<Renderer>(true));
         }
@@ -45,10 +44,10 @@ internal static class PurpleTint
             BuildableItem[] array = Object.FindObjectsOfType<BuildableItem>();
             foreach (BuildableItem bi in array)
             {
-                if (((Object)bi != (Object)null) && ((object)bi.ItemInstance != null))
+                if (bi != null && bi.ItemInstance != null)
                 {
                     ItemDefinition definition = bi.ItemInstance.Definition;
-                    if (!((Object)definition == (Object)null) && !(((BaseItemDefinition)definition).ID != "quantum_backpack"))
+                    if (definition != null && definition.ID == "quantum_backpack")
                     {
                         ApplyRenderers(bi.GetComponentsInChildren<Renderer>(true));
                     }
@@ -83,7 +82,7 @@ internal static class PurpleTint
         for (int i = 0; i < renderers.Length; i++)
         {
             Renderer r = renderers[i];
-            if (!((Object)r == (Object)null) && !((Object)r.sharedMaterial == (Object)null))
+            if (r != null && r.sharedMaterial != null)
             {
                 try
                 {

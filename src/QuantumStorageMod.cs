@@ -14,14 +14,12 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using MelonLoader;
 using QuantumStorage.Core;
-using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.UI.Shop;
-using Object = UnityEngine.Object;
 
 [assembly: MelonInfo(typeof(QuantumStorage.QuantumStorageMod), "Quantum Storage", "1.0.0", "Quantum Storage developers")]
 
@@ -554,9 +552,9 @@ internal static class ShopIntegration
 
     private const string ListingName = "Quantum Backpack";
 
-    private static Il2CppScheduleOne.UI.Shop.ShopInterface _shop;
+    private static ShopInterface _shop;
 
-    private static Il2CppScheduleOne.UI.Shop.ShopListing _listing;
+    private static ShopListing _listing;
 
     private static float _nextScan;
 
@@ -619,11 +617,11 @@ internal static class ShopIntegration
             return false;
         }
 
-        if ((int)lm.Rank > (int)ERank.Bagman)
+        if (lm.Rank > ERank.Bagman)
         {
             return true;
         }
-        if ((int)lm.Rank < (int)ERank.Bagman)
+        if (lm.Rank < ERank.Bagman)
         {
             return false;
         }
@@ -642,7 +640,7 @@ internal static class ShopIntegration
         for (int i = 0; i < all.Length; i++)
         {
             ShopInterface shop = all[i];
-            if ((Object)shop == (Object)null || shop.Listings == null)
+            if (shop == null || shop.Listings == null)
             {
                 continue;
             }
@@ -663,7 +661,7 @@ internal static class ShopIntegration
     {
         try
         {
-            Scene scene = ((Component)shop).gameObject.scene;
+            Scene scene = shop.gameObject.scene;
             return scene.IsValid();
         }
         catch
@@ -677,11 +675,11 @@ internal static class ShopIntegration
         for (int i = 0; i < shop.Listings.Count; i++)
         {
             ShopListing listing = shop.Listings[i];
-            if (listing == null || (Object)listing.Item == (Object)null)
+            if (listing == null || listing.Item == null)
             {
                 continue;
             }
-            if (((BaseItemDefinition)listing.Item).ID == HardwareItemId)
+            if (listing.Item.ID == HardwareItemId)
             {
                 return true;
             }
@@ -696,7 +694,7 @@ internal static class ShopIntegration
     /// </summary>
     private static void EnsureListing(ShopInterface shop, float price)
     {
-        if ((Object)_shop != (Object)shop)
+        if (_shop != shop)
         {
             _shop = shop;
             _listing = null;
@@ -716,7 +714,7 @@ internal static class ShopIntegration
         // cannot be delivered; it is initialized against the shop before being added.
         ShopListing fresh = new ShopListing();
         fresh.name = ListingName;
-        fresh.Item = (StorableItemDefinition)Catalog.Definition;
+        fresh.Item = Catalog.Definition;
         fresh.OverridePrice = true;
         fresh.OverriddenPrice = price;
         fresh.LimitedStock = false;
@@ -741,11 +739,11 @@ internal static class ShopIntegration
         }
         try
         {
-            if ((Object)_shop != (Object)null && _shop.IsOpen)
+            if (_shop != null && _shop.IsOpen)
             {
                 _shop.SetIsOpen(false);
             }
-            if ((Object)_shop != (Object)null && _shop.Listings != null && _shop.Listings.Contains(_listing))
+            if (_shop != null && _shop.Listings != null && _shop.Listings.Contains(_listing))
             {
                 _shop.Listings.Remove(_listing);
             }
@@ -763,7 +761,7 @@ internal static class ShopIntegration
         {
             return;
         }
-        if ((Object)_shop == (Object)null || _shop.Listings == null)
+        if (_shop == null || _shop.Listings == null)
         {
             _listing = null;
             return;

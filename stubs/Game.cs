@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ItemFramework;
@@ -62,22 +61,15 @@ namespace Il2CppScheduleOne
     }
 }
 
-namespace Il2CppScheduleOne.Core.Items.Framework
+namespace Il2CppScheduleOne.ItemFramework
 {
-    public class BaseItemDefinition : UnityEngine.Object
+    public class ItemDefinition : UnityEngine.Object
     {
         public string ID;
         public string Name;
         public string Description;
         public Sprite Icon;
         public int StackLimit;
-    }
-}
-
-namespace Il2CppScheduleOne.ItemFramework
-{
-    public class ItemDefinition : BaseItemDefinition
-    {
         public bool AvailableInDemo;
 
         public ItemInstance GetDefaultInstance(int quantity)

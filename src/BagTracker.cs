@@ -180,8 +180,7 @@ namespace QuantumStorage
             if (bag == null) return "";
             try
             {
-                Il2CppSystem.Guid g = bag.GUID;
-                return g.ToString();
+                return bag.GUID.ToString();
             }
             catch { return ""; }
         }

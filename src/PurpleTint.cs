@@ -41,8 +41,7 @@ internal static class PurpleTint
         {
             // FindObjectsOfType returns only active objects, so inactive buildables are not
             // tinted; any failure in the scan is logged rather than thrown.
-            BuildableItem[] array = Object.FindObjectsOfType<BuildableItem>();
-            foreach (BuildableItem bi in array)
+            foreach (BuildableItem bi in Object.FindObjectsOfType<BuildableItem>())
             {
                 if (bi != null && bi.ItemInstance != null)
                 {

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using MelonLoader;
 using QuantumStorage.Core;
 using Il2CppScheduleOne.DevUtilities;
@@ -661,8 +660,7 @@ internal static class ShopIntegration
     {
         try
         {
-            Scene scene = shop.gameObject.scene;
-            return scene.IsValid();
+            return shop.gameObject.scene.IsValid();
         }
         catch
         {

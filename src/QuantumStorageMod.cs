@@ -53,7 +53,7 @@ public sealed class QuantumStorageMod : MelonMod
     /// Set after the first record-loaded log line and cleared on leaving the game, so that line is
     /// written once per session.
     /// </summary>
-    private bool _warnedNoLedger;
+    private bool _loggedRecordLoad;
 
     internal BagLedger Ledger => _ledger;
 
@@ -137,7 +137,7 @@ public sealed class QuantumStorageMod : MelonMod
             _ledger = null;
             _slot = null;
             _created = 0L;
-            _warnedNoLedger = false;
+            _loggedRecordLoad = false;
             return;
         }
 
@@ -269,9 +269,9 @@ public sealed class QuantumStorageMod : MelonMod
             SaveLedger();
             Log("the old bag record belonged to a different save; the new save starts clean.");
         }
-        if (!_warnedNoLedger)
+        if (!_loggedRecordLoad)
         {
-            _warnedNoLedger = true;
+            _loggedRecordLoad = true;
             Log("loaded bag record for " + slot + " (" + created + ").");
         }
     }

@@ -156,7 +156,7 @@ namespace QuantumStorage
         {
             Vector3 pos;
             // If reading the position throws, no bag is returned.
-            try { pos = PlayerScripts.LocalPosition(); }
+            try { pos = PlayerPosition.LocalPosition(); }
             catch { return null; }
 
             PlaceableStorageEntity best = null;

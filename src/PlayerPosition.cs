@@ -8,7 +8,7 @@ using Il2CppScheduleOne.PlayerScripts;
 namespace QuantumStorage
 {
     /// <summary>Position of the local player, or zero when there is none.</summary>
-    internal static class PlayerScripts
+    internal static class PlayerPosition
     {
         internal static Vector3 LocalPosition()
         {
